@@ -123,6 +123,17 @@ namespace Rentetor.ValleLia.AI.Sheets
             }
         }
 
+        /// <summary>
+        /// The tile to walk to: the end of the walk toward a tile from which the target can be
+        /// hit, or null without a target.
+        /// </summary>
+        private Node GetPathTargetNode( AiExecutionContext context, Node attackTargetNode )
+        {
+            if( attackTargetNode == null )
+                return null;
+            return ComputePath( context, context.tacticMap, context.agent, attackTargetNode )?.Target;
+        }
+
         private PathContext ComputePath( AiExecutionContext context )
         {
             CharacterInstance agent = context.agent;
