@@ -14,16 +14,15 @@ namespace Rentetor.ValleLia.TacticMap
     public class AttackFactory : ScriptableObject
     {
         /// <summary>
-        /// Null when the pivot is missing or out of the weapon's range from origin; aiming at the
-        /// origin itself always gives an attack, so its range can be read.
+        /// Null when the pivot is missing. A pivot out of the weapon's range from origin still
+        /// gives an attack, with its range, that covers nothing and cannot be validated.
         /// </summary>
         public AttackContext CreateAttack(TacticMapGraph tacticMap, CharacterInstance agent, Node origin, Node pivot)
         {
             if (pivot == null) return null;
             AttackContext attack = StaticPooler<AttackContext>.Get();
-            if (attack.TryReset(tacticMap, agent, origin, pivot) || pivot == origin) return attack;
-            attack.Dispose();
-            return null;
+            attack.TryReset(tacticMap, agent, origin, pivot);
+            return attack;
         }
 
         /// <summary>
@@ -36,15 +35,6 @@ namespace Rentetor.ValleLia.TacticMap
             return attack;
         }
 
-        /// <summary>
-        /// An attack from origin whatever the pivot; out of range it covers nothing.
-        /// </summary>
-        internal AttackContext PoolAttack(TacticMapGraph tacticMap, CharacterInstance agent, Node origin, Node pivot)
-        {
-            AttackContext attack = StaticPooler<AttackContext>.Get();
-            attack.TryReset(tacticMap, agent, origin, pivot);
-            return attack;
-        }
     }
 
     /// <summary>

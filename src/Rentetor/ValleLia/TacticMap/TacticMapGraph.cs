@@ -50,12 +50,11 @@ namespace Rentetor.ValleLia.TacticMap
         }
 
         /// <summary>
-        /// The equipped weapon's attack from the agent's tile at pivot; never null for an armed
-        /// agent: out of range, it covers nothing.
+        /// The equipped weapon's attack from the agent's tile at pivot.
         /// </summary>
         public AttackContext ComputeAttack(CharacterInstance agent, Node pivot, AttackFactory attackFactory)
         {
-            return agent.EquippedWeapon == null ? null : attackFactory.PoolAttack(this, agent, agent.CurrentNode, pivot);
+            return attackFactory.CreateAttack(this, agent, agent.CurrentNode, pivot);
         }
 
         /// <summary>
