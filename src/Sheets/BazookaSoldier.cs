@@ -62,9 +62,9 @@ namespace Rentetor.ValleLia.AI.Sheets
 
             AttackContext attack;
             AttackScorer scorer = new AttackScorer( attack => GetAttackScore( context, attack ) );
-            // This only refreshes a target that already exists; when the cache is null, null is
-            // passed on to the scorer and to the handgun fallback.
-            if( _cachedAttackTarget != null ) _cachedAttackTarget = GetAttackTargetNode( context );
+            // GetAttack may run without GetPath having found a target, so the target is recomputed
+            // here when the cache is empty.
+            if( _cachedAttackTarget == null ) _cachedAttackTarget = GetAttackTargetNode( context );
             // The handgun fallback runs only when no best attack was found; it equips the handgun,
             // which changes the weapon for the rest of this turn.
             if( !AiAttackHelper.TryGetBestAttack( context, _attackFactory, scorer, agent.CurrentNode, out attack, out _ ) && _handgunFallbackAttack )

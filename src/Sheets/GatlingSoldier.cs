@@ -28,6 +28,7 @@ namespace Rentetor.ValleLia.AI.Sheets
         {
             CharacterInstance agent = context.agent;
             TacticMapGraph tacticMap = context.tacticMap;
+            _cachedTarget = null;
             // With the weapon unable to fire, the unit stays put unless the asset allows moving
             // during cooldown.
             if (!agent.EquippedWeapon.CanFire() && !_canMoveInCooldown)
