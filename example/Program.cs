@@ -27,7 +27,6 @@ namespace ValleLia.Example
             }
 
             scenario.RunEnemyTurn();
-            foreach (string line in scenario.output) Console.WriteLine(line);
             Console.WriteLine("final map:");
             foreach (string row in scenario.Draw()) Console.WriteLine(row);
             return 0;
