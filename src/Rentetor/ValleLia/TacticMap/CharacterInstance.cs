@@ -25,7 +25,11 @@ namespace Rentetor.ValleLia.TacticMap
         public Node CurrentNode
         {
             get => SimulatedNode ?? _node;
-            set => _node = value;
+            set
+            {
+                _node = value;
+                value?.Map.Moved();
+            }
         }
 
         internal Node SimulatedNode { get; set; }
@@ -107,6 +111,7 @@ namespace Rentetor.ValleLia.TacticMap
         public void Kill(bool skipDeathRoutine)
         {
             Hp = 0;
+            _node?.Map.Moved();
             if (!skipDeathRoutine) Helpers.Coroutines.CoroutineHelper.StartCoroutine(PlayDeath(CurrentDirection, null, ECanRevive.NotRevivable));
         }
 

@@ -40,6 +40,13 @@ namespace Rentetor.ValleLia.TacticMap
         public List<BossModuleInstance> Bosses { get; } = new List<BossModuleInstance>();
         public List<PropInstance> Props { get; } = new List<PropInstance>();
 
+        /// <summary>
+        /// Counts the moves and deaths on the map, so a range computed before one is known stale.
+        /// </summary>
+        internal int Revision { get; private set; }
+
+        internal void Moved() => Revision++;
+
         public Node GetNode(int x, int y) => x >= 0 && y >= 0 && x < Width && y < Height ? _nodes[x, y] : null;
 
         #region Walking

@@ -18,11 +18,13 @@ namespace Rentetor.ValleLia.TacticMap.Path
 
         internal Node origin;
         internal WeaponInstance weapon;
+        internal int revision;
 
         internal UnitRange(CharacterInstance agent)
         {
             origin = agent.CurrentNode;
             weapon = agent.EquippedWeapon;
+            revision = origin.Map.Revision;
             origin.Map.FillNodesInRange(agent, moveNodes);
             foreach (Node node in moveNodes)
             {
@@ -67,7 +69,7 @@ namespace Rentetor.ValleLia.TacticMap.Path
 
     /// <summary>
     /// Keeps each unit's range; a range is computed when the unit has none for its current tile
-    /// and weapon.
+    /// and weapon since the last move on the map.
     /// </summary>
     public class UnitsRangeCache : ScriptableObject
     {
@@ -77,7 +79,8 @@ namespace Rentetor.ValleLia.TacticMap.Path
         {
             range = null;
             if (agent == null || agent.CurrentNode == null) return false;
-            if (!_ranges.TryGetValue(agent, out range) || range.origin != agent.CurrentNode || range.weapon != agent.EquippedWeapon)
+            if (!_ranges.TryGetValue(agent, out range) || range.origin != agent.CurrentNode || range.weapon != agent.EquippedWeapon
+                || range.revision != agent.CurrentNode.Map.Revision)
             {
                 _ranges[agent] = range = new UnitRange(agent);
             }
