@@ -48,7 +48,6 @@ namespace Rentetor.ValleLia.TacticMap
         public Node Origin { get; private set; }
         public Node Pivot { get; private set; }
         public EDirection Direction { get; private set; }
-        public CharacterInstance Agent { get; private set; }
         public WeaponInstance Weapon { get; private set; }
         public bool IsDummy { get; private set; }
         public bool InRange { get; private set; }
@@ -88,7 +87,6 @@ namespace Rentetor.ValleLia.TacticMap
         {
             Empty();
             _disposed = false;
-            Agent = agent;
             Weapon = agent?.EquippedWeapon;
             Origin = origin;
             Pivot = pivot;
@@ -117,7 +115,6 @@ namespace Rentetor.ValleLia.TacticMap
         {
             Origin = null;
             Pivot = null;
-            Agent = null;
             Weapon = null;
             IsDummy = false;
             InRange = false;
