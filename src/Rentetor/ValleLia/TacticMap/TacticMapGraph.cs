@@ -120,9 +120,11 @@ namespace Rentetor.ValleLia.TacticMap
 
         #region Geometry
 
+        private static readonly EDirection[] NeighbourOrder = { EDirection.Up, EDirection.Right, EDirection.Down, EDirection.Left };
+
         public void FillNeighbours(Node node, List<Node> toFill)
         {
-            foreach (EDirection direction in new[] { EDirection.Up, EDirection.Right, EDirection.Down, EDirection.Left })
+            foreach (EDirection direction in NeighbourOrder)
             {
                 Node neighbour = Neighbour(node, direction);
                 if (neighbour != null) toFill.Add(neighbour);
