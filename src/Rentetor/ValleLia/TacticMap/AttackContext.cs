@@ -34,7 +34,6 @@ namespace Rentetor.ValleLia.TacticMap
             attack.Reset(tacticMap, agent, origin, pivot, range.Nodes);
             return attack;
         }
-
     }
 
     /// <summary>

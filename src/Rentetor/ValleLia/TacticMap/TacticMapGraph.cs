@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rentetor.Tools;
 using Rentetor.ValleLia.Pathfinding;
 using Rentetor.ValleLia.TacticMap.Attack;
 using Rentetor.ValleLia.TacticMap.Props;
@@ -80,8 +81,7 @@ namespace Rentetor.ValleLia.TacticMap
         {
             foreach (Node node in Nodes)
             {
-                int distance = node.Distance(agent.CurrentNode);
-                if (distance >= range.x && distance <= range.y && (!freeOnly || !IsOccupied(node)))
+                if (range.IsInRange(node.Distance(agent.CurrentNode)) && (!freeOnly || !IsOccupied(node)))
                 {
                     toFill.Add(node);
                 }
