@@ -29,6 +29,23 @@ namespace ValleLia.Tests
         }
 
         [Fact]
+        public void Targets_APlayerInAVehicleCountsOnceAndAnEmptyVehicleEarnsTheBazookaItsBonus()
+        {
+            Scenario rifle = Turn.Play("""["P.R.V"]""", """ "R": { "side": "enemy", "sheet": "Rifleman", "move": 2, "weapons": ["rifle"] } """,
+                """, "V": { "side": "player", "vehicle": true } """);
+            Assert.Contains("R(2,0) attacks (0,0) with rifle: area [(0,0)], targets [P(0,0)]", rifle.output);
+
+            Scenario bazooka = new Scenario("""
+                { "map": [".....P.v..", "..........", "..........", "..........", ".....B...."],
+                  "units": { "P": { "side": "player" },
+                             "B": { "side": "enemy", "sheet": "BazookaSoldier", "weapons": ["bazooka"], "fields": { "_missileLauncherSystem": "launcher" } } },
+                  "weapons": { "bazooka": { "system": "launcher", "range": [2, 6], "area": [[0, 0], [1, 0], [-1, 0]], "damage": 5, "ammo": 1 } } }
+                """);
+            bazooka.RunEnemyTurn();
+            Assert.Contains(bazooka.output, l => l.StartsWith("B(5,0) attacks (6,4)"));
+        }
+
+        [Fact]
         public void Bazooka_InCooldownSkipsItsTurn()
         {
             Scenario s = Turn.Load("""["P...B"]""", """

@@ -125,7 +125,8 @@ namespace Rentetor.ValleLia.TacticMap
     }
 
     /// <summary>
-    /// What an attack's area hits: units, miners and vehicles standing on it.
+    /// What an attack's area hits, one target per thing: units (with the vehicle they sit in),
+    /// miners, and vehicles nobody sits in.
     /// </summary>
     public class TargetsContext
     {
@@ -164,7 +165,7 @@ namespace Rentetor.ValleLia.TacticMap
                 {
                     _targets.Add(new Target(node, damage, ETargetType.Miner, null, null));
                 }
-                if (tacticMap.TryFindVehicleOnNode(node, ref vehicle))
+                if (tacticMap.TryFindVehicleOnNode(node, ref vehicle) && !vehicle.Occupied)
                 {
                     _targets.Add(new Target(node, damage, ETargetType.Vehicle, null, vehicle));
                 }
@@ -175,7 +176,7 @@ namespace Rentetor.ValleLia.TacticMap
 
         private static bool Matches(Target target, ETargetFilter filter)
         {
-            return filter == ETargetFilter.Any || target.TargetType == ETargetType.Unit || target.TargetType == ETargetType.SelfMindControl;
+            return filter == ETargetFilter.Any || target.TargetType != ETargetType.Miner;
         }
     }
 }
