@@ -87,6 +87,18 @@ namespace ValleLia.Tests
         }
 
         [Fact]
+        public void Start_PrintsAnAttackChosenBeforeMovingFirstAndAUnitThatCannotMoveStays()
+        {
+            Scenario gatling = Turn.Play("""["...P...", "...N...", "......."]""",
+                """ "N": { "side": "enemy", "sheet": "GatlingSoldier", "move": 2, "weapons": ["minigun"], "fields": { "_attacksBeforeMoving": true } } """);
+            Assert.Equal(new[] { "N(3,1) attacks (3,2) with minigun: area [(3,2)], targets [P(3,2)]", "N(3,1) moves to (1,1), 2 steps" }, gatling.output);
+
+            Scenario stuck = Turn.Play("""["P.........B"]""",
+                """ "B": { "side": "enemy", "sheet": "BazookaSoldier", "move": 0, "weapons": ["bazooka"], "fields": { "_missileLauncherSystem": "launcher" } } """);
+            Assert.Equal(new[] { "B(10,0) stays", "B(10,0) does not attack" }, stuck.output);
+        }
+
+        [Fact]
         public void Start_GivesTheUsageErrorForAMissingFile()
         {
             StringWriter error = new StringWriter();

@@ -46,6 +46,19 @@ namespace ValleLia.Tests
         }
 
         [Fact]
+        public void MindControl_AMummyUnderItLeavesTheMinersAlone()
+        {
+            Scenario s = Turn.Load("""["........", ".m..M..P", "........", "....N...", ".m.....Q"]""", """
+                "M": { "side": "enemy", "sheet": "Mummy", "weapons": ["knife"], "mindControlled": true },
+                "N": { "side": "enemy", "sheet": "Mummy", "weapons": ["knife"] }
+                """);
+            s.Unit("P").Hp = s.Unit("Q").Hp = 8;
+            s.RunEnemyTurn();
+            Assert.Contains(s.output, l => l.StartsWith("M(6,3) attacks (7,3)"));
+            Assert.Contains(s.output, l => l.StartsWith("N(1,1) attacks (1,0)"));
+        }
+
+        [Fact]
         public void Bazooka_InCooldownSkipsItsTurn()
         {
             Scenario s = Turn.Load("""["P...B"]""", """

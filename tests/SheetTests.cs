@@ -47,7 +47,7 @@ namespace ValleLia.Tests
             Assert.Same(s.Unit("P").CurrentNode, context.attack.Pivot);
 
             s.RunEnemyTurn();
-            Assert.Equal(new[] { "B(5,0) stays", "B(5,0) attacks (0,0) with bazooka: area [(0,0)], targets [P(0,0)]" }, s.output);
+            Assert.Equal(new[] { "B(5,0) attacks (0,0) with bazooka: area [(0,0)], targets [P(0,0)]", "B(5,0) stays" }, s.output);
         }
 
         [Fact]
@@ -171,7 +171,7 @@ namespace ValleLia.Tests
         {
             Scenario s = Turn.Play("""["P...U"]""", """ "U": { "side": "enemy", "sheet": "Supporter", "weapons": ["knife"], "fields": { "_lockDirection": true } } """);
             Assert.True(s.Unit("U").DirectionLocked);
-            Assert.Equal(new[] { "U(4,0) stays", "U(4,0) does not attack" }, s.output);
+            Assert.Equal(new[] { "U(4,0) locks its facing", "U(4,0) stays", "U(4,0) does not attack" }, s.output);
         }
 
     }
