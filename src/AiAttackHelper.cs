@@ -35,8 +35,8 @@ namespace Rentetor.ValleLia.AI
         }
 
         /// <summary>
-        /// On success the caller owns the returned attack. On failure it has already been disposed,
-        /// but the out value still points at it, so it must not be reused.
+        /// On success the caller owns the returned attack. On failure it has already been disposed
+        /// and the out value is null.
         /// </summary>
         public static bool TryGetAttack(AiExecutionContext context, AttackFactory attackFactory, Node simulatedPosition, Node node, out AttackContext attack)
         {
@@ -54,6 +54,7 @@ namespace Rentetor.ValleLia.AI
                 if (!canAttack)
                 {
                     attack.Dispose();
+                    attack = null;
                 }
                 return canAttack;
             }

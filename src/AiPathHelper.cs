@@ -431,10 +431,10 @@ namespace Rentetor.ValleLia.AI
         
         public static int CompareShorterPath(Node agentNode, Dictionary<Node, PathContext> paths, Node n1, Node n2)
         {
-            // A missing entry counts as int.MaxValue, so it sorts last. A cached null path counts
-            // as 0, so it sorts first.
-            int c1 = paths.TryGetValue(n1, out PathContext p1) ? p1?.Distance ?? 0 : int.MaxValue;
-            int c2 = paths.TryGetValue(n2, out PathContext p2) ? p2?.Distance ?? 0 : int.MaxValue;
+            // A missing entry and a cached null path (an unreachable node) both count as
+            // int.MaxValue, so they sort last.
+            int c1 = paths.TryGetValue(n1, out PathContext p1) ? p1?.Distance ?? int.MaxValue : int.MaxValue;
+            int c2 = paths.TryGetValue(n2, out PathContext p2) ? p2?.Distance ?? int.MaxValue : int.MaxValue;
             if (c1 < c2)
             {
                 return -1;

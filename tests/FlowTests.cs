@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rentetor.ValleLia.AI;
@@ -142,6 +143,20 @@ namespace ValleLia.Tests
             AiPathHelper.ClearCache();
             Assert.Null(AiPathHelper.GetPathToAgent(s.map, paths, ranges, agent, target, false, false));
             Assert.Equal(s.map.GetNode(1, 0), AiPathHelper.GetPathToAgent(s.map, paths, ranges, agent, target, true, false).Target);
+        }
+
+        [Fact]
+        public void ShortestPath_SortsAnUnreachableNodeLast()
+        {
+            Scenario s = Turn.Load("""["R#.", "..."]""", """ "R": { "side": "enemy", "weapons": ["knife"] } """);
+            CharacterInstance agent = s.Unit("R");
+            PathFactory paths = ScriptableObject.CreateInstance<PathFactory>();
+            AiPathHelper.ClearCache();
+            List<Node> nodes = new List<Node> { s.map.GetNode(1, 1), s.map.GetNode(2, 1) };
+            Dictionary<Node, PathContext> found = nodes.ToDictionary(n => n, n => AiPathHelper.GetPath(s.map, paths, agent, n));
+            Assert.Null(found[nodes[0]]);
+            nodes.Sort(AiPathHelper.GetShortestPath(agent.CurrentNode, found));
+            Assert.Equal(s.map.GetNode(2, 1), nodes[0]);
         }
 
         [Fact]

@@ -59,6 +59,13 @@ namespace ValleLia.Tests
                 """);
             Assert.Contains("S(6,0) moves to (4,0), 2 steps", s.output);
             Assert.Equal("shielded", s.Unit("S").Statuses.Single().name);
+
+            // B stands one step past S's reach and nearer the player than A, so S heads for B.
+            s = Turn.Play("""["S...B..P", ".A......"]""", """
+                "S": { "side": "enemy", "sheet": "ShieldSoldier", "weapons": ["rifle"], "fields": { "_gun": "rifle", "_status": "shielded" } },
+                "A": { "side": "enemy", "weapons": ["rifle"] }, "B": { "side": "enemy", "weapons": ["rifle"] }
+                """);
+            Assert.Contains("S(0,1) moves to (3,1), 3 steps", s.output);
         }
 
         [Fact]
@@ -150,6 +157,10 @@ namespace ValleLia.Tests
         {
             Scenario s = Turn.Play("""["P.Q...E"]""", """ "E": { "side": "enemy", "sheet": "Fanatic", "weapons": ["knife"] } """);
             Assert.Equal(new[] { "E(6,0) moves to (3,0), 3 steps", "E(3,0) attacks (2,0) with knife: area [(2,0)], targets [Q(2,0)]" }, s.output);
+
+            // The lowest hp player is out of reach, but a later one can be hit from here.
+            s = Turn.Play("""["Q....PE", "......."]""", """ "E": { "side": "enemy", "sheet": "Fanatic", "weapons": ["knife"] } """);
+            Assert.Equal(new[] { "E(6,1) stays", "E(6,1) attacks (5,1) with knife: area [(5,1)], targets [P(5,1)]" }, s.output);
         }
 
         [Fact]

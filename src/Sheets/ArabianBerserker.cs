@@ -146,9 +146,13 @@ namespace Rentetor.ValleLia.AI.Sheets
                 return false;
             }
 
-            // On a score tie, the origin nearer the agent wins. When no best exists yet,
-            // bestPathTarget is null here, so this is only reached once a best has been set unless
-            // a first score equals 0.
+            // On a score tie, the origin nearer the agent wins. A first score equal to 0 has no
+            // best to tie with, so it is not chosen.
+            if (bestPathTarget == null)
+            {
+                return false;
+            }
+
             int bestCost = bestPathTarget.Distance(context.agent.CurrentNode);
             return candidate.Distance(context.agent.CurrentNode) < bestCost;
         }

@@ -39,9 +39,9 @@ namespace Rentetor.ValleLia.AI.Sheets
                         }
                     }
 
-                    path = AiPathHelper.GetPathToAgent( tacticMap, _pathFactory, _unitsRangeCache, agent, target );
-                    if( path != null )
-                        break;
+                    // The first target with a path is kept, and the later targets are still
+                    // checked for a hit from this tile.
+                    path ??= AiPathHelper.GetPathToAgent( tacticMap, _pathFactory, _unitsRangeCache, agent, target );
                 }
 
                 context.path = path;

@@ -282,7 +282,7 @@ namespace Rentetor.ValleLia.AI.Sheets
             foreach (Node inRange in range)
             {
                 //Not near ally
-                if (!IsPlusOneDistance(inRange, ally))
+                if (!IsPlusOneDistance(ally, inRange))
                     continue;
                         
                 PathContext path = AiPathHelper.GetPath(tacticMap, _pathFactory, agent, inRange);
