@@ -54,9 +54,9 @@ namespace Rentetor.ValleLia.AI.Sheets
             // The prefab is expected to carry LandMineInstance; the module is added even when the
             // component lookup fails.
             spawnedMine = handle.Result.GetComponent<LandMineInstance>();
-            spawnedMine.SetPrefabInstantiateOperation(handle);
             if (spawnedMine.IsNotNull())
             {
+                spawnedMine.SetPrefabInstantiateOperation(handle);
                 spawnedMine.Init(node, agent.EquippedWeapon.Sheet);
             }
             var prop = _tacticmapFactory.SpawnProp(tacticMap, node, null, null);
