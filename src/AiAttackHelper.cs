@@ -279,14 +279,14 @@ namespace Rentetor.ValleLia.AI
         #region Try Get Attack - DelayedHits
 
         //fill ToFill, with attacks targetting valid target
-        public static bool TryGetDelayedHits(AiExecutionContext c, DelayedHitsComputationContext context)
+        public static bool TryGetDelayedHits(AiExecutionContext executionContext, DelayedHitsComputationContext context)
         {
-            int attackCount = TargetPlayers(c, context);
+            int attackCount = TargetPlayers(executionContext, context);
             attackCount = TargetBarycentres(context, attackCount);
             return attackCount > 0;
         }
 
-        private static int TargetPlayers(AiExecutionContext c, DelayedHitsComputationContext context)
+        private static int TargetPlayers(AiExecutionContext executionContext, DelayedHitsComputationContext context)
         {
             int attackCount = 0;
             CharacterParty playerParty = context.playerParty;
@@ -302,7 +302,7 @@ namespace Rentetor.ValleLia.AI
                 }
                 // A hit is planned only when the player is actually among the targets, not merely
                 // near the chosen attack.
-                if (TryGetBestAttack(c, context.attackFactory, player.CurrentNode, out AttackContext attack) && attack.TargetsContext.HasTarget(player))
+                if (TryGetBestAttack(executionContext, context.attackFactory, player.CurrentNode, out AttackContext attack) && attack.TargetsContext.HasTarget(player))
                 {
                     CharacterInstance agent = context.Agent;
                     // The hit records the agent's present node, facing and weapon, plus the nodes
@@ -425,12 +425,12 @@ namespace Rentetor.ValleLia.AI
         {
             using (PoolableList<Node>.Pool(out List<Node> candidates))
             {
-                GetDelatedHitsCandidates(context, agent, player, candidates);
+                GetDelayedHitsCandidates(context, agent, player, candidates);
                 return candidates.SafeGet(0);
             }
         }
 
-        private static void GetDelatedHitsCandidates(DelayedHitsComputationContext context, Node agent, CharacterInstance player, List<Node> toFill)
+        private static void GetDelayedHitsCandidates(DelayedHitsComputationContext context, Node agent, CharacterInstance player, List<Node> toFill)
         {
             // The local functions capture context, agent and player so that FillAndSort can filter
             // and order every map node.
@@ -490,37 +490,37 @@ namespace Rentetor.ValleLia.AI
         private static int CompareTargets(Node a, Node b, DelayedHitsComputationContext context, Node agent, CharacterInstance player)
         {
             //compare on total distance
-            int distA1 = a.Distance(agent) + a.Distance(player.CurrentNode);
-            int distA2 = b.Distance(agent) + b.Distance(player.CurrentNode);
-            if (distA1 < distA2)
+            int distA = a.Distance(agent) + a.Distance(player.CurrentNode);
+            int distB = b.Distance(agent) + b.Distance(player.CurrentNode);
+            if (distA < distB)
             {
                 return -1;
             }
-            else if (distA1 > distA2)
+            else if (distA > distB)
             {
                 return 1;
             }
 
             //compare on total distance from max target distance
-            int targetDistA1 = Mathf.Abs(a.Distance(player.CurrentNode) - player.MaxMovementPoints);
-            int targetDistA2 = Mathf.Abs(b.Distance(player.CurrentNode) - player.MaxMovementPoints);
-            if (targetDistA1 < targetDistA2)
+            int targetDistA = Mathf.Abs(a.Distance(player.CurrentNode) - player.MaxMovementPoints);
+            int targetDistB = Mathf.Abs(b.Distance(player.CurrentNode) - player.MaxMovementPoints);
+            if (targetDistA < targetDistB)
             {
                 return -1;
             }
-            else if (targetDistA1 > targetDistA2)
+            else if (targetDistA > targetDistB)
             {
                 return 1;
             }
 
             //compare on actual position relative to agent/player
-            float distVectorA1 = Vector3.Distance(a.Position, agent.Position) + Vector3.Distance(a.Position, player.CurrentNode.Position);
-            float distVectorA2 = Vector3.Distance(b.Position, agent.Position) + Vector3.Distance(b.Position, player.CurrentNode.Position);
-            if (distVectorA1 < distVectorA2)
+            float distVectorA = Vector3.Distance(a.Position, agent.Position) + Vector3.Distance(a.Position, player.CurrentNode.Position);
+            float distVectorB = Vector3.Distance(b.Position, agent.Position) + Vector3.Distance(b.Position, player.CurrentNode.Position);
+            if (distVectorA < distVectorB)
             {
                 return -1;
             }
-            else if (distVectorA1 > distVectorA2)
+            else if (distVectorA > distVectorB)
             {
                 return 1;
             }
@@ -688,8 +688,8 @@ namespace Rentetor.ValleLia.AI
                 return cmp;
             }
             // custom comparison
-            int temp = ComparePathDistance(agent, tacticMap, pathFactory, unitsRangeCache, target1, target2, allowDifferentAltitude);
-            if (temp == 0)
+            int pathComparison = ComparePathDistance(agent, tacticMap, pathFactory, unitsRangeCache, target1, target2, allowDifferentAltitude);
+            if (pathComparison == 0)
             {
                 // default comparison
                 if (fallback != null)
@@ -698,7 +698,7 @@ namespace Rentetor.ValleLia.AI
                 }
                 return CompareNodeDistance(agentCurrentNode, target1, target2);
             }
-            return temp;
+            return pathComparison;
         }
 
         private static int ComparePathDistance(CharacterInstance agent, TacticMapGraph tacticMap, PathFactory pathFactory, UnitsRangeCache unitsRangeCache, Node target1, Node target2, bool allowDifferentAltitude)
@@ -798,13 +798,13 @@ namespace Rentetor.ValleLia.AI
         {
             int hp1 = int.MaxValue;
             int hp2 = int.MaxValue;
-            if (tacticMap.TryGetUnitOrMinerHp(target1, out int hp))
+            if (tacticMap.TryGetUnitOrMinerHp(target1, out int foundHp1))
             {
-                hp1 = hp;
+                hp1 = foundHp1;
             }
-            if (tacticMap.TryGetUnitOrMinerHp(target2, out int hp_))
+            if (tacticMap.TryGetUnitOrMinerHp(target2, out int foundHp2))
             {
-                hp2 = hp_;
+                hp2 = foundHp2;
             }
             int propertyComparison = Compare(hp1, hp2);
             if (propertyComparison == 0)

@@ -345,7 +345,7 @@ namespace Rentetor.ValleLia.AI
             return comparison?.Invoke(a, b) ?? 0;
         }
         
-        public static int CombineBranchCompare<T>(this Comparison<T> mainComparison, T a, T b, Predicate<T> predicate, Comparison<T> trueCondition, Comparison<T> falseComparison)
+        public static int CombineBranchCompare<T>(this Comparison<T> mainComparison, T a, T b, Predicate<T> predicate, Comparison<T> trueComparison, Comparison<T> falseComparison)
         {
             int comparisonResult = mainComparison?.Invoke(a, b) ?? 0;
             if (comparisonResult != 0)
@@ -353,14 +353,14 @@ namespace Rentetor.ValleLia.AI
                 return comparisonResult;
             }
             
-            return falseComparison.BranchCompare(a, b, predicate, trueCondition);
+            return falseComparison.BranchCompare(a, b, predicate, trueComparison);
         }
         
-        public static int BranchCompare<T>(this Comparison<T> mainComparison, T a, T b, Predicate<T> predicate, Comparison<T> trueCondition)
+        public static int BranchCompare<T>(this Comparison<T> mainComparison, T a, T b, Predicate<T> predicate, Comparison<T> trueComparison)
         {
             if (predicate(a) && predicate(b))
             {
-                return trueCondition(a, b);
+                return trueComparison(a, b);
             }
             
             return mainComparison(a, b);

@@ -250,27 +250,27 @@ namespace Rentetor.ValleLia.AI.Sheets
             // Two copies pruned in place: aligned holds candidates in line with the ally; the
             // other also keeps only those within _optimDistanceToAlly.
             using (candidates.Pool(out List<Node> alignedCandidates))
-            using (candidates.Pool(out List<Node> noStraightAlignementCandidates))
+            using (candidates.Pool(out List<Node> optimDistanceCandidates))
             {
                 foreach (Node candidate in candidates)
                 {
                     if (candidate.IsAligned(ally) == false)
                     {
                         alignedCandidates.Remove(candidate);
-                        noStraightAlignementCandidates.Remove(candidate);
+                        optimDistanceCandidates.Remove(candidate);
                     }
                     else if (_optimDistanceToAlly.IsInRange(ally.Distance(candidate)) == false)
                     {
-                        noStraightAlignementCandidates.Remove(candidate);
+                        optimDistanceCandidates.Remove(candidate);
                     }
                 }
 
                 SortFarthestToPlayer(playerNode, alignedCandidates);
-                SortFarthestToPlayer(playerNode, noStraightAlignementCandidates);
+                SortFarthestToPlayer(playerNode, optimDistanceCandidates);
 
                 // Candidates at the preferred distance are tried before any other aligned
                 // candidate.
-                if (TryGet(context, playerNode, noStraightAlignementCandidates, out pathTarget, out attackTarget) == false)
+                if (TryGet(context, playerNode, optimDistanceCandidates, out pathTarget, out attackTarget) == false)
                 {
                     if (TryGet(context, playerNode, alignedCandidates, out pathTarget, out attackTarget) == false)
                     {
@@ -365,7 +365,7 @@ namespace Rentetor.ValleLia.AI.Sheets
                                 // The next untrimmed node lies ahead toward the ally and is the
                                 // first mine spot tried.
                                 Node attackNodeCandidate = pathNodesCopy.SafeGet(currentNodeIndex + 1);
-                                if (CanSpawnMine(pathToAlly.Target, context.tacticMap, attackNodeCandidate) || GetRandomNeighbourValidForMine(context, pathToAlly.Target, out attackNodeCandidate))
+                                if (CanSpawnMine(pathToAlly.Target, context.tacticMap, attackNodeCandidate) || GetFirstNeighbourValidForMine(context, pathToAlly.Target, out attackNodeCandidate))
                                 {
                                     pathTarget = pathToAlly.Target;
                                     attackTarget = attackNodeCandidate;
@@ -380,14 +380,14 @@ namespace Rentetor.ValleLia.AI.Sheets
             Debug.LogError(context.agent.name + " no path target", context.agent.gameObject);
             pathTarget = null;
             // No path: the agent stays and tries a free neighbour of its own node instead.
-            if (GetRandomNeighbourValidForMine(context, context.agent.CurrentNode, out attackTarget) == false)
+            if (GetFirstNeighbourValidForMine(context, context.agent.CurrentNode, out attackTarget) == false)
             {
                 Debug.LogError(context.agent.name + " no attack target", context.agent.gameObject);
                 attackTarget = null;
             }
         }
 
-        private bool GetRandomNeighbourValidForMine(AiExecutionContext context, Node node, out Node attackTarget)
+        private bool GetFirstNeighbourValidForMine(AiExecutionContext context, Node node, out Node attackTarget)
         {
             using (PoolableList<Node>.Pool(out List<Node> neighbours))
             {
@@ -400,7 +400,7 @@ namespace Rentetor.ValleLia.AI.Sheets
                     }
                 }
 
-                // The first valid neighbour is taken, not a random one; null when none qualify.
+                // The first valid neighbour is taken; null when none qualify.
                 attackTarget = neighbours.SafeGet(0);
                 return attackTarget != null;
             }

@@ -18,14 +18,14 @@ namespace Rentetor.ValleLia.AI.Sheets
         /// Plans strikes that land later instead of an attack this turn; the pooled context is
         /// handed back when the using block ends.
         /// </summary>
-        public override bool TryGetDelayedHits(AiExecutionContext c)
+        public override bool TryGetDelayedHits(AiExecutionContext executionContext)
         {
             using (DelayedHitsComputationContext context = StaticPooler<DelayedHitsComputationContext>.Get())
             {
                 // The offset range and fallback strategy set how far from a target the hits may
                 // land when a direct hit is not planned.
-                context.SetUp(c, _offsetFromTargetMaxRange, _fallback, _delayedHits, _attackFactory);
-                return AiAttackHelper.TryGetDelayedHits(c, context);
+                context.SetUp(executionContext, _offsetFromTargetMaxRange, _fallback, _delayedHits, _attackFactory);
+                return AiAttackHelper.TryGetDelayedHits(executionContext, context);
             }
         }
     }

@@ -50,9 +50,9 @@ namespace Rentetor.ValleLia.AI.Sheets
                 // target that has a path instead of standing still.
                 using (AiAttackHelper.PoolAndSortClosest(context, _pathFactory, _unitsRangeCache, out List<Pathfinding.Node> targets))
                 {
-                    foreach (Pathfinding.Node o in targets)
+                    foreach (Pathfinding.Node target in targets)
                     {
-                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, agent, o);
+                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, agent, target);
                         if (path != null) break;
                     }
                 }

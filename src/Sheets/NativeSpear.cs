@@ -46,9 +46,9 @@ namespace Rentetor.ValleLia.AI.Sheets
                 using (AiAttackHelper.PoolAndSortClosest(context, _pathFactory, _unitsRangeCache, out List<Pathfinding.Node> players))
                 {//on récupère toutes les unités joueurs.
                     //on teste le chemin vers chaque joueur en partant du plus proche.
-                    foreach (Pathfinding.Node o in players)
+                    foreach (Pathfinding.Node player in players)
                     {
-                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, agent, o);
+                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, agent, player);
                         //si on trouve un chemin valide, on arrête la boucle.
                         if (path != null) break;
                     }

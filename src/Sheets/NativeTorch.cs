@@ -42,9 +42,9 @@ namespace Rentetor.ValleLia.AI.Sheets
             {
                 using (PoolTargets(context, out List<Pathfinding.Node> targets))
                 {
-                    foreach (Pathfinding.Node o in targets)
+                    foreach (Pathfinding.Node target in targets)
                     {//s il ne trouve pas, recupere liste alliés et ennemi et prend le 1er chemin atteignable.
-                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, context.agent, o);
+                        path = AiPathHelper.GetPathToAgent(tacticMap, _pathFactory, _unitsRangeCache, context.agent, target);
                         if (path != null) break;
 
                     }
@@ -78,7 +78,7 @@ namespace Rentetor.ValleLia.AI.Sheets
 
         PoolableList<Pathfinding.Node> PoolTargets(AiExecutionContext context, out List<Pathfinding.Node> targets)
         {//recupere liste des players et alliés pour totalité des target possibles pour ia.
-            PoolableList<Pathfinding.Node> item = PoolableList<Pathfinding.Node>.Pool(out targets);
+            PoolableList<Pathfinding.Node> pooledTargets = PoolableList<Pathfinding.Node>.Pool(out targets);
             // The two temporary lists are released on return; only their contents, copied into
             // targets, survive. Allies come first, so on a tie the ranking in GetAttackScore
             // favours them.
@@ -88,7 +88,7 @@ namespace Rentetor.ValleLia.AI.Sheets
                 {
                     targets.AddRange(alliesTarget);//ajoute totalité des nodes alliés.
                     targets.AddRange(playersTargets);//totalité des nodes des players
-                    return item;
+                    return pooledTargets;
                 }
             }
         }
@@ -106,7 +106,7 @@ namespace Rentetor.ValleLia.AI.Sheets
 
         PoolableList<Pathfinding.Node> PoolParty(AiExecutionContext context, CharacterParty party, out List<Pathfinding.Node> targets)
         {//recupere les units de la party:
-            PoolableList<Pathfinding.Node> item = PoolableList<Pathfinding.Node>.Pool(out targets);
+            PoolableList<Pathfinding.Node> pooledTargets = PoolableList<Pathfinding.Node>.Pool(out targets);
             party.FillNodes(targets);
             //et enlève la node de l'agent
             targets.Remove(context.agent.CurrentNode);
@@ -126,7 +126,7 @@ namespace Rentetor.ValleLia.AI.Sheets
             // Nearest first, with the comparison of damage already taken used as the fallback;
             // list order becomes the priority used by GetAttackScore.
             AiAttackHelper.Node_SortClosest(context, _pathFactory, _unitsRangeCache, targets, pathComparisonFallback);
-            return item;
+            return pooledTargets;
         }
         
         int PathComparisonFallback(AiExecutionContext context, Pathfinding.Node target1, Pathfinding.Node target2)
@@ -172,15 +172,15 @@ namespace Rentetor.ValleLia.AI.Sheets
             if (context.provoker.IsNotNull() && !attack.TargetsContext.HasTarget(context.provoker))
                 return int.MinValue;
             
-            // i holds the count. The first candidate in the area decides the score,
+            // The first candidate in the area decides the score,
             // 2*(count-index), plus 1 if it is the pivot. Example: 4 candidates, index 1 in the
             // area and pivot gives 2*3+1=7.
-            for (int i = attackCandidates.Count, j = 0; j < i; j++)
+            for (int count = attackCandidates.Count, i = 0; i < count; i++)
             {
-                Pathfinding.Node node = attackCandidates[j];
+                Pathfinding.Node node = attackCandidates[i];
                 if (attack.AoeContext.Contains(node))//target qui subit les dommage de l'aoe
                 {
-                    int score = 2 * (i - j);
+                    int score = 2 * (count - i);
                     if (attack.Pivot == node)//target qui subit les dommages de l'attaque
                         score++;
                     return score;

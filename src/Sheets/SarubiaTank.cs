@@ -44,12 +44,12 @@ namespace Rentetor.ValleLia.AI.Sheets
             using (AiAttackHelper.PoolAndSortClosest(context, _pathFactory, _unitsRangeCache, out List<Node> players))
             {//on créer des chemins en vérifiant si on peut faire pivot vers le joueur de notre path.
                 PathContext path = null;
-                foreach (Node o in players)
+                foreach (Node player in players)
                 {//on crée le chemin et si c'est ok, on le prépare
-                    path = ComputePath(context, tacticMap, agent, o);
+                    path = ComputePath(context, tacticMap, agent, player);
                     if (path == null) continue;//pas de chemin vers ce joueur -> essaye avec un autre.
 
-                    SetupPath(path, o, players);
+                    SetupPath(path, player, players);
                     break;
                 }
                 context.path = path;
@@ -86,13 +86,13 @@ namespace Rentetor.ValleLia.AI.Sheets
             }
         }
 
-        void SetupPath(PathContext path, Node p, List<Node> players)
+        void SetupPath(PathContext path, Node targetPlayer, List<Node> players)
         {//arrive a la node voulu:
             // Trimmed first so the end tile used for the facing is the one the tank really stops
             // on.
             path.Trim();
             
-            EDirection postRotation = GetPostPathDirection(path, p, players);
+            EDirection postRotation = GetPostPathDirection(path, targetPlayer, players);
             if (postRotation == EDirection.None) return;
             
             path.SetFinalDirection(postRotation);//on se tourne vers le joueur pour lequel on arrive au bout du path
@@ -106,10 +106,10 @@ namespace Rentetor.ValleLia.AI.Sheets
             
             // Other players are tried in closest-first order; if none works the tank keeps its
             // current facing.
-            foreach (Node o in players)//si on ne voit pas targetPlayer, on en choisi un autre.
+            foreach (Node player in players)//si on ne voit pas targetPlayer, on en choisi un autre.
             {
-                if (o == targetPlayer) continue;
-                if (TryGetDirectionToTarget(path, o, out EDirection otherPostRotationDir))
+                if (player == targetPlayer) continue;
+                if (TryGetDirectionToTarget(path, player, out EDirection otherPostRotationDir))
                     return otherPostRotationDir;
             }
             

@@ -62,7 +62,7 @@ namespace Rentetor.ValleLia.TacticMap.Flow
                        .Pool(out List<Node> allPicks))
             using (_enemyParty.Instances.Pool(out List<CharacterInstance> mineLayers))
             using (PoolableDictionary<CharacterInstance, PoolableList<Node>>
-                       .Pool(out Dictionary<CharacterInstance, PoolableList<Node>> dic))
+                       .Pool(out Dictionary<CharacterInstance, PoolableList<Node>> picksByMineLayer))
             {
                 // All spawn nodes are picked before any routine starts, so each layer sees the
                 // picks of the layers before it and no two mines share a node.
@@ -71,7 +71,7 @@ namespace Rentetor.ValleLia.TacticMap.Flow
                     PoolableList<Node> pooledPicks = PoolableList<Node>
                         .Pool(out List<Node> mineLayerPicks);
 
-                    dic[mineLayer] = pooledPicks;
+                    picksByMineLayer[mineLayer] = pooledPicks;
 
                     PickSpawns(mineLayer, allPicks, mineLayerPicks);
                 }
@@ -80,7 +80,7 @@ namespace Rentetor.ValleLia.TacticMap.Flow
                 // die in parallel instead of one after another.
                 foreach (CharacterInstance mineLayer in mineLayers)
                 {
-                    List<Node> mineLayerPicks = dic[mineLayer].List;
+                    List<Node> mineLayerPicks = picksByMineLayer[mineLayer].List;
 
                     CoroutineHelper.StartAndAddRoutine(Suicide(mineLayer, mineLayerPicks), routines);
                 }
@@ -89,7 +89,7 @@ namespace Rentetor.ValleLia.TacticMap.Flow
 
                 // Frees each per-layer pooled list; it must run after the wait, because the
                 // running routines still read those lists.
-                dic.FreeValuesAndClear();
+                picksByMineLayer.FreeValuesAndClear();
             }
         }
 
@@ -126,10 +126,10 @@ namespace Rentetor.ValleLia.TacticMap.Flow
         /// Each mine waits a random delay from _randomDelayBetweenSpawns first, from 0 to 0.3
         /// seconds by default, so the spawns of several layers do not land in lockstep.
         /// </summary>
-        private IEnumerator Suicide(CharacterInstance mineLayer, List<Node> spawnedMines)
+        private IEnumerator Suicide(CharacterInstance mineLayer, List<Node> spawnNodes)
         {
             mineLayer.View.PlayLoop(_saluteAnim, mineLayer.CurrentDirection);
-            foreach (Node spawn in spawnedMines)
+            foreach (Node spawn in spawnNodes)
             {
                 yield return new RentetorWaitForSeconds(_randomDelayBetweenSpawns.RandomRange());
                 yield return _mineLayer.SpawnMine(_flow.TacticMap, mineLayer, spawn);
