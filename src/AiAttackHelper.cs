@@ -290,10 +290,9 @@ namespace Rentetor.ValleLia.AI
         {
             int attackCount = 0;
             CharacterParty playerParty = context.playerParty;
-            // The modulo is a no-op, since playerIndex stays below Count.
             for (int playerIndex = 0, maxPlayerIndex = playerParty.Instances.Count; playerIndex < maxPlayerIndex; playerIndex++)
             {
-                CharacterInstance player = playerParty.Instances[playerIndex % playerParty.Instances.Count];
+                CharacterInstance player = playerParty.Instances[playerIndex];
                 // While a provoker is set, every other player is skipped, so at most one player is
                 // targeted.
                 if (GameObjectExtension.IsNotNull(context.Provoker) && player != context.Provoker)
@@ -743,8 +742,7 @@ namespace Rentetor.ValleLia.AI
         /// </summary>
         public static int Compare(bool i, bool j)
         {
-            int result = (i ? 1 : 0) - (j ? 1 : 0);
-            return result;
+            return (i ? 1 : 0) - (j ? 1 : 0);
         }
 
         public static int Compare(int i, int j)

@@ -154,7 +154,7 @@ namespace Rentetor.ValleLia.AI
                 return false;
             }
 
-            return _entries.TryGetValue(enemy?.EnemySheet, out sheet);
+            return _entries.TryGetValue(enemy.EnemySheet, out sheet);
         }
 
         #endregion

@@ -24,7 +24,7 @@ namespace Rentetor.ValleLia.AI
             //If an enemy is in your range, do nothing; your AI will either attack (if provoked) or do nothing
             //(if not provoked)
             CharacterInstance agent = context.agent;
-            TacticMapGraph _tacticMap = context.tacticMap;
+            TacticMapGraph tacticMap = context.tacticMap;
 
             using (AttackContext attack = AiAttackHelper.Node_GetBestAttack(context, _attackFactory))
             {
@@ -43,8 +43,7 @@ namespace Rentetor.ValleLia.AI
                     using (AttackContext nodeAttack = AiAttackHelper.Node_GetBestAttack(context, _attackFactory, node))
                     {
                         if (nodeAttack == null) continue;
-                        PathContext path = _tacticMap.ComputePath(agent, node, _pathFactory);
-                        context.path = path;
+                        context.path = tacticMap.ComputePath(agent, node, _pathFactory);
                     }
                 }
             }
@@ -56,9 +55,6 @@ namespace Rentetor.ValleLia.AI
         {
             using (context.playerNodes.Pool(out List<Node> playerNodes))
             {
-                CharacterInstance agent = context.agent;
-                TacticMapGraph tacticMap = context.tacticMap;
-                
                 // May leave null in context.attack when no attack is possible; callers must handle
                 // that.
                 context.attack = AiAttackHelper.Node_GetBestAttack(context, _attackFactory);

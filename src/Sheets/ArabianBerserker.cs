@@ -78,8 +78,7 @@ namespace Rentetor.ValleLia.AI.Sheets
                 return null;
             }
                 
-            AttackContext attack = _attackFactory.CreateAttack(map, agent, agent.CurrentNode, cache.attackTarget);
-            context.attack = attack;
+            context.attack = _attackFactory.CreateAttack(map, agent, agent.CurrentNode, cache.attackTarget);
             
             return null;
         }

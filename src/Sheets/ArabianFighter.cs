@@ -35,15 +35,13 @@ namespace Rentetor.ValleLia.AI.Sheets
             _cachedAttackTarget = null;
 
             AiAttackHelper.EnsureCanFire( agent );
-            PathContext path = ComputePath( context );
-            context.path = path;
+            context.path = ComputePath( context );
             return null;
         }
 
         public override IEnumerator GetAttack( AiExecutionContext context )
         {
             CharacterInstance agent = context.agent;
-            TacticMapGraph tacticMap = context.tacticMap;
 
             // GetAttack may run without GetPath having found a target, so the target is recomputed
             // here when the cache is empty.

@@ -34,8 +34,7 @@ namespace Rentetor.ValleLia.AI.Sheets
             if( context.attack != null )
                 yield break;
 
-            PathContext path = ComputePath( context );
-            context.path = path;
+            context.path = ComputePath( context );
         }
 
         public override IEnumerator GetAttack( AiExecutionContext context )
@@ -46,7 +45,6 @@ namespace Rentetor.ValleLia.AI.Sheets
                 return null;
 
             CharacterInstance agent = context.agent;
-            TacticMapGraph tacticMap = context.tacticMap;
 
             // On the first call from GetPath the cache was just reset, so the target is always
             // recomputed here.

@@ -45,16 +45,13 @@ namespace Rentetor.ValleLia.AI.Sheets
                     return null;
                 }
 
-                PathContext path = _pathFactory.CreatePath(tacticMap, agent, pathTarget);
-                context.path = path;
+                context.path = _pathFactory.CreatePath(tacticMap, agent, pathTarget);
                 return null;
             }
         }
 
         public override IEnumerator GetAttack(AiExecutionContext context)
         {
-            _ = context.agent;
-            _ = context.tacticMap;
             // Can be null when no path target was found this turn, and then every sorted player is
             // tried.
             if (_cachedTarget != null)

@@ -47,13 +47,12 @@ namespace Rentetor.ValleLia.AI.Sheets
 
         public IEnumerator SpawnMine(TacticMapGraph tacticMap, CharacterInstance agent, Node node)
         {
-            LandMineInstance spawnedMine = null;
             var handle = Addressables.InstantiateAsync(_minePrefabRef.RuntimeKey);
             yield return handle;
 
             // The prefab is expected to carry LandMineInstance; the module is added even when the
             // component lookup fails.
-            spawnedMine = handle.Result.GetComponent<LandMineInstance>();
+            LandMineInstance spawnedMine = handle.Result.GetComponent<LandMineInstance>();
             if (spawnedMine.IsNotNull())
             {
                 spawnedMine.SetPrefabInstantiateOperation(handle);
@@ -89,8 +88,7 @@ namespace Rentetor.ValleLia.AI.Sheets
 
             if (_pathTarget != null)
             {
-                PathContext path = context.tacticMap.ComputePath(context.agent, _pathTarget, _pathFactory);
-                context.path = path;
+                context.path = context.tacticMap.ComputePath(context.agent, _pathTarget, _pathFactory);
             }
         }
 

@@ -74,15 +74,13 @@ namespace Rentetor.ValleLia.AI.Sheets
             
             // The attack is built from wherever the agent actually ended up, not from the planned
             // tile, so a shortened move still aims at the cached pivot.
-            AttackContext attack = _attackFactory.CreateAttack(tacticMap, agent, agent.CurrentNode, cache.attackTarget);
-            context.attack = attack;
+            context.attack = _attackFactory.CreateAttack(tacticMap, agent, agent.CurrentNode, cache.attackTarget);
             return null;
         }
 
         SCache GetBestTarget(AiExecutionContext context)
         {
             CharacterInstance agent = context.agent;
-            TacticMapGraph tacticMap = context.tacticMap;
             
             using PoolableList<Pathfinding.Node> reachable = PoolableList<Pathfinding.Node>.Pool();
             

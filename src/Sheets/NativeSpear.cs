@@ -68,8 +68,7 @@ namespace Rentetor.ValleLia.AI.Sheets
             {//si on avait déjà calculé ou anticipé une cible d’attaque, on la prend .
                 // A cached pivot is used without checking that it is still in range from the
                 // current node.
-                AttackContext cachedAttack = _attackFactory.CreateAttack(tacticMap, agent, end, cache.attackTarget);
-                context.attack = cachedAttack;
+                context.attack = _attackFactory.CreateAttack(tacticMap, agent, end, cache.attackTarget);
                 return null;
             }
             

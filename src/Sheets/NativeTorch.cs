@@ -146,7 +146,6 @@ namespace Rentetor.ValleLia.AI.Sheets
         Pathfinding.Node GetBestPathTarget(AiExecutionContext context, out Pathfinding.Node bestPivotTarget)
         {
             CharacterInstance agent = context.agent;
-            TacticMapGraph tacticMap = context.tacticMap;
 
             using (PoolableList<Pathfinding.Node>.Pool(out List<Pathfinding.Node> reachable))
             {

@@ -332,7 +332,6 @@ namespace Rentetor.ValleLia.AI.Sheets
         private CharacterInstance GetClosestToPlayerUnit(AiExecutionContext context, List<CharacterInstance> validAllies)
         {
             CharacterInstance me = context.agent;
-            Node fromNode        = context.agent.CurrentNode;
             int closestDistance         = int.MaxValue;
             CharacterInstance closest   = null;
 
