@@ -93,7 +93,7 @@ namespace Rentetor.ValleLia.AI
             }
 
             // if we're directly in range of the node attack it
-            if (TryGetAttack(context, attackFactory, targetNode, out AttackContext attack) || attack != null && attack.AoeContext.Nodes.Contains(targetNode))
+            if (TryGetAttack(context, attackFactory, targetNode, out AttackContext attack))
             {
                 if (requiredDirection == EDirection.None || requiredDirection == attack.Direction)
                 {

@@ -56,11 +56,10 @@ namespace Rentetor.ValleLia.AI.Sheets
                 AttackContext attack = null;
                 foreach( Node target in pooledTargets.List )
                 {
-                    // TryGetAttack may overwrite the variable on failure, so it is reset to null
-                    // to keep an unusable result out of the context.
+                    // TryGetAttack leaves null in attack when it fails, so an unusable result
+                    // never reaches the context.
                     if( AiAttackHelper.TryGetAttack( context, _attackFactory, target, out attack ) )
                         break;
-                    attack = null;
                 }
 
                 context.attack = attack;
