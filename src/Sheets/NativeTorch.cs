@@ -171,9 +171,8 @@ namespace Rentetor.ValleLia.AI.Sheets
             if (context.provoker.IsNotNull() && !attack.TargetsContext.HasTarget(context.provoker))
                 return int.MinValue;
             
-            // The first candidate in the area decides the score,
-            // 2*(count-index), plus 1 if it is the pivot. Example: 4 candidates, index 1 in the
-            // area and pivot gives 2*3+1=7.
+            // The first candidate in the area decides the score, 2*(count-index), plus 1 if it is
+            // the pivot. Example: 4 candidates, index 1 in the area and pivot gives 2*3+1=7.
             for (int count = attackCandidates.Count, i = 0; i < count; i++)
             {
                 Pathfinding.Node node = attackCandidates[i];
